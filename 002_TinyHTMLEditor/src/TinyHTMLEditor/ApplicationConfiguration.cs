@@ -1,0 +1,13 @@
+namespace TinyHTMLEditor {
+    static class ApplicationConfiguration {
+        /// <summary>
+        /// SetCompatibleTextRenderingDefault throws if any control already exists, so this must run
+        /// before the first window.
+        /// </summary>
+        public static void Initialize() {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        }
+    }
+}
