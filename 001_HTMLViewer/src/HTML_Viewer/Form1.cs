@@ -28,7 +28,7 @@ public class Form1 : Form
         htmlFilePath = GetHtmlFilePath(args);
     }
 
-    private static string? GetHtmlFilePath(string[] args)
+    internal static string? GetHtmlFilePath(string[] args)
     {
         if (args.Length == 0)
             return null;
@@ -259,7 +259,7 @@ public class Form1 : Form
                         "htmlviewer_pipe",
                         PipeDirection.In,
                         1,
-                        PipeTransmissionMode.Message,
+                        PipeTransmissionMode.Byte,
                         PipeOptions.Asynchronous
                     );
 
