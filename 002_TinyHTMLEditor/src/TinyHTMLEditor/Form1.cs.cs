@@ -1,5 +1,4 @@
 using Microsoft.Web.WebView2.Core;
-using System.Reflection.Metadata;
 using System.Text.Json;
 using System.Windows.Forms;
 
