@@ -101,7 +101,11 @@ public class showInWebBrowser
             }
             else
             {
-                if (Process.Start(new ProcessStartInfo { FileName = cleanUrl, UseShellExecute = true }) == null)
+                // Mono's shell execute can't open a URL, so on Unix it goes to xdg-open.
+                var psi = Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new ProcessStartInfo("xdg-open", "\"" + cleanUrl + "\"")
+                    : new ProcessStartInfo { FileName = cleanUrl, UseShellExecute = true };
+                if (Process.Start(psi) == null)
                 {
                     lastError = "Process.Start returned null";
                     return false;

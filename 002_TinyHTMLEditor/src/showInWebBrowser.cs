@@ -122,9 +122,10 @@ public class showInWebBrowser
             }
             else
             {
-                // обычный файл
-                var p = Process.Start(
-                    new ProcessStartInfo
+                // обычный файл; Mono's shell execute can't open a URL, so on Unix it goes to xdg-open.
+                var p = Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new ProcessStartInfo("xdg-open", "\"" + url + "\"")
+                    : new ProcessStartInfo
                     {
                         FileName = url,
                         UseShellExecute = true

@@ -133,7 +133,7 @@ public class Form1 : Form
         textBox1.SelectionLength = 0;
         textBox1.ScrollToCaret();
         string lbl = Lang.t("Web Preview", "Podgląd strony web");
-        this.Text = string.IsNullOrWhiteSpace(htmlFilePath) ? lbl : lbl + " - " + Path.GetFileName(htmlFilePath);
+        this.Text = string.IsNullOrWhiteSpace(htmlFilePath) || !File.Exists(htmlFilePath) ? lbl : lbl + " - " + Path.GetFileName(htmlFilePath);
     }
 
     private void LoadCurrentDocument()
