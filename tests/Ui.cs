@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.IO.Pipes;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 // Each test drives one window on its own thread's message loop, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -42,6 +44,7 @@ static class Ui
     /// <summary>Runs a script in the window's page and returns its JSON result.</summary>
     public static string Script(Form form, string script)
     {
+        WaitFor(() => View(form).CoreWebView2 != null, "the page engine");
         Task<string> result = View(form).ExecuteScriptAsync(script);
         WaitFor(() => result.IsCompleted, "the script " + script);
         return result.Result;
@@ -55,4 +58,14 @@ static class Ui
         using var writer = new StreamWriter(pipe) { AutoFlush = true };
         writer.WriteLine(line);
     }
+}
+
+/// <summary>
+/// Runs a class's pipe test first. A program has one window per process, but here every closed
+/// window's pipe listener lives on in the test process and holds the pipe's one instance.
+/// </summary>
+public class PipeTestFirst : ITestCaseOrderer
+{
+    public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase =>
+        testCases.OrderBy(test => test.TestMethod.Method.Name.Contains("Pipe") ? 0 : 1);
 }

@@ -4,6 +4,7 @@ using System.Text.Json;
 using HTML_Viewer;
 using Xunit;
 
+[TestCaseOrderer("PipeTestFirst", "HTML_Viewer.Tests")]
 public class ViewerTests : IDisposable
 {
     private readonly string site = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N"));
