@@ -369,6 +369,7 @@ namespace TinyHTMLEditor
             }
 
             // ——— bezpieczne zamknięcie ———
+            mySettings.SaveWindowPlacement(this);
             _allowClose = true;
             // Re-enters FormClosing, which now returns at the _allowClose check and lets the close
             // proceed.

@@ -88,11 +88,15 @@ public class EditorTests
     }
 
     [Fact]
-    public void CloseWithCleanEditorClosesWindow()
+    public void CloseWithCleanEditorClosesWindowAndSavesPlacement()
     {
+        string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "HTML_Viewer", "window-settings.json");
         using var form = Open("plain text");
+        form.DesktopBounds = new Rectangle(60, 50, 900, 400);
+
         Click(form, "Close");
         Ui.WaitFor(() => form.IsDisposed, "the window to close");
+        Assert.Contains("\"Width\": 900", File.ReadAllText(settings));
     }
 
     [Fact]
