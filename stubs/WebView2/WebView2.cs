@@ -46,6 +46,12 @@ public class WebView2 : Control, ISupportInitialize
         try
         {
             DevTools devTools = await Task.Run(DevTools.StartAsync);
+            if (IsDisposed)
+            {
+                // Closed while the browser started: it ends with the control.
+                devTools.Dispose();
+                return;
+            }
             devTools.EventReceived += (method, args) => ui.Post(_ => OnDevToolsEvent(method, args), null);
             await devTools.Send("Page.enable");
             await devTools.Send("Runtime.enable");
