@@ -50,6 +50,21 @@ static class Ui
         return result.Result;
     }
 
+    /// <summary>
+    /// Makes xdg-open, which stands for the default browser, a script that notes the address it is
+    /// given, and returns a check for the address opened since.
+    /// </summary>
+    public static Func<string> FakeBrowser()
+    {
+        string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "browser-" + Process.GetCurrentProcess().Id)).FullName;
+        string opened = Path.Combine(folder, "opened.txt");
+        File.Delete(opened);
+        File.WriteAllText(Path.Combine(folder, "xdg-open"), "#!/bin/sh\necho \"$1\" > '" + opened + "'\n");
+        Process.Start("chmod", "+x '" + Path.Combine(folder, "xdg-open") + "'").WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+        return () => File.Exists(opened) ? File.ReadAllText(opened).Trim() : null;
+    }
+
     /// <summary>Writes one line into a program's pipe, as its second launch does.</summary>
     public static void SendToPipe(string pipeName, string line)
     {

@@ -141,18 +141,12 @@ public class ViewerTests : IDisposable
     [Fact]
     public void CoffeeButtonOpensSupportAddressInBrowser()
     {
-        // The default browser is whatever xdg-open starts: here a script that notes its argument.
-        string opened = Path.Combine(site, "opened.txt");
-        File.WriteAllText(Path.Combine(site, "xdg-open"), "#!/bin/sh\necho \"$1\" > '" + opened + "'\n");
-        Environment.SetEnvironmentVariable("PATH", site + ":" + Environment.GetEnvironmentVariable("PATH"));
-        System.Diagnostics.Process.Start("chmod", "+x '" + Path.Combine(site, "xdg-open") + "'").WaitForExit();
-
+        Func<string> opened = Ui.FakeBrowser();
         using var form = Open();
         Ui.WaitFor(() => Ui.Script(form, "!!document.getElementById('coffeeBtn')") == "true", "the coffee button");
         Ui.Script(form, "document.getElementById('coffeeBtn').click()");
 
-        Ui.WaitFor(() => File.Exists(opened), "the browser" + showInWebBrowser.lastError);
-        Assert.Equal("https://buycoffee.to/example-author", File.ReadAllText(opened).Trim());
+        Ui.WaitFor(() => opened() == "https://buycoffee.to/example-author", "the support address in the browser");
     }
 
     [Fact]

@@ -32,8 +32,9 @@ public class EditorTests
         Ui.WaitFor(() => Ui.Script(form, "Array.from(document.querySelectorAll('.tox-notification__body')).map(n => n.innerText).join('|')").Contains(hint), "the hint " + hint);
 
     [Fact]
-    public void StartShowsEditorPageOrWarningWithoutIt()
+    public void StartShowsEditorPageOrWarningWithoutItWhoseCoffeeButtonWorks()
     {
+        Func<string> opened = Ui.FakeBrowser();
         using (var form = Open("plain text"))
             Assert.EndsWith("/editor.html", Ui.View(form).Source!.AbsolutePath);
 
@@ -43,6 +44,8 @@ public class EditorTests
         {
             using var form = Ui.Show(new Form1());
             Ui.WaitFor(() => Ui.Script(form, "!!document.body && document.body.innerText.includes('Missing file editor.html !!!')") == "true", "the warning page");
+            Ui.Script(form, "document.getElementById('coffeeBtn').click()");
+            Ui.WaitFor(() => opened() == "https://buycoffee.to/valdatia", "the support address in the browser");
         }
         finally
         {
@@ -110,15 +113,16 @@ public class EditorTests
     }
 
     [Fact]
-    public void EngineThatCannotStartHidesViewAndShowsError()
+    public void EngineThatCannotStartHidesViewAndShowsErrorInPolish()
     {
+        Thread.CurrentThread.CurrentUICulture = new CultureInfo("pl-PL");
         Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER", "/nonexistent/chromium");
         try
         {
             using var form = Ui.Show(new Form1());
             Label label = Ui.Find<Label>(form, "labelError");
             Ui.WaitFor(() => label.Visible, "the error label");
-            Assert.StartsWith("WebView2 error:", label.Text);
+            Assert.StartsWith("Błąd WebView2:", label.Text);
             Assert.False(Ui.View(form).Visible);
         }
         finally
