@@ -37,6 +37,16 @@ static class Ui
         }
     }
 
+    public static void Pump(int milliseconds)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.ElapsedMilliseconds < milliseconds)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
     public static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true)[0];
 
     public static WebView2 View(Form form) => Find<WebView2>(form, "webView21");

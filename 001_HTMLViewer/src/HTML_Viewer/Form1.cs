@@ -384,9 +384,11 @@ public class Form1 : Form
             return;
         }
 
+        // The position is kept here: the reload wipes out the page's own variables.
+        string scrollY = "0";
         try
         {
-            await webView21.ExecuteScriptAsync("window.__scrollY = window.scrollY;");
+            scrollY = await webView21.ExecuteScriptAsync("window.scrollY");
         }
         catch { }
 
@@ -396,7 +398,7 @@ public class Form1 : Form
 
         try
         {
-            await webView21.ExecuteScriptAsync("window.scrollTo(0, window.__scrollY || 0);");
+            await webView21.ExecuteScriptAsync("window.scrollTo(0, " + scrollY + ");");
         }
         catch { }
 

@@ -14,7 +14,7 @@ public class ViewerTests : IDisposable
     {
         Directory.CreateDirectory(site);
         page = Path.Combine(site, "page.html");
-        File.WriteAllText(page, "<h1>Hello</h1>");
+        File.WriteAllText(page, "<h1>Hello</h1><div style='height:5000px'></div>");
         File.WriteAllText(Path.Combine(site, "other.html"), "<h1>Other</h1>");
         File.WriteAllText(Path.Combine(site, "style.css"), "h1 { color: red }");
         Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-US");
@@ -71,10 +71,13 @@ public class ViewerTests : IDisposable
         Ui.WaitFor(() => Heading(form) == "\"Hello\"", "the page");
         string first = Url(form);
 
+        Ui.Script(form, "window.scrollTo(0, 1200)");
         Func<bool> reloaded = MarkPage(form);
-        File.WriteAllText(page, "<h1>Changed</h1>");
+        File.WriteAllText(page, "<h1>Changed</h1><div style='height:5000px'></div>");
         Ui.WaitFor(reloaded, "the reload after an html change");
+        Ui.Pump(500);
         Assert.Equal("\"Changed\"", Heading(form));
+        Assert.Equal("1200", Ui.Script(form, "window.scrollY"));
         Assert.Equal(first, Url(form));
 
         File.WriteAllText(Path.Combine(site, "style.css"), "h1 { color: blue }");
