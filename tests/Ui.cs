@@ -32,8 +32,7 @@ static class Ui
         {
             if (clock.Elapsed > TimeSpan.FromSeconds(30))
                 throw new TimeoutException("Waited in vain for " + what);
-            Application.DoEvents();
-            Thread.Sleep(20);
+            Pump(20);
         }
     }
 
