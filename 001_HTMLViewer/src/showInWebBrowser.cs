@@ -77,13 +77,9 @@ public class showInWebBrowser
                         Arguments = $"\"{cleanUrl}\"",   // Cały URL/argument w "
                         UseShellExecute = true
                     };
-                    // With UseShellExecute, null means no new process was started, which is
-                    // reported here as failure.
-                    if (Process.Start(psi) == null)
-                    {
-                        lastError = "Process.Start returned null";
-                        return false;
-                    }
+                    // With UseShellExecute, null only means that no new process was started: a
+                    // running one took the page over.
+                    Process.Start(psi);
                 }else
                 {
                 var psi = new ProcessStartInfo
@@ -91,11 +87,7 @@ public class showInWebBrowser
                     FileName = cleanUrl,
                     UseShellExecute = true
                 };
-                    if (Process.Start(psi) == null)
-                    {
-                        lastError = "Process.Start returned null";
-                        return false;
-                    }
+                    Process.Start(psi);
 
                 }
             }
@@ -105,11 +97,7 @@ public class showInWebBrowser
                 var psi = Environment.OSVersion.Platform == PlatformID.Unix
                     ? new ProcessStartInfo("xdg-open", "\"" + cleanUrl + "\"")
                     : new ProcessStartInfo { FileName = cleanUrl, UseShellExecute = true };
-                if (Process.Start(psi) == null)
-                {
-                    lastError = "Process.Start returned null";
-                    return false;
-                }
+                Process.Start(psi);
             }
 
             

@@ -89,53 +89,35 @@ public class showInWebBrowser
                 {
                     // file: URLs go straight to the browser executable as one quoted argument, so
                     // the page opens in the browser rather than through the file association.
-                    var p = Process.Start(
+                    // A null process only means that a running browser took the page over.
+                    Process.Start(
                         new ProcessStartInfo
                         {
                             FileName = defaultBrowser,
                             Arguments = "\"" + url + "\"",
                             UseShellExecute = true
                         });
-
-                    // A null process here counts as failure.
-                    if (p == null)
-                    {
-                        lastError = "Process.Start returned null";
-                        return false;
-                    }
                 }
                 else
                 {
-                    var p = Process.Start(
+                    Process.Start(
                         new ProcessStartInfo
                         {
                             FileName = url,
                             UseShellExecute = true
                         });
-
-                    if (p == null)
-                    {
-                        lastError = "Process.Start returned null";
-                        return false;
-                    }
                 }
             }
             else
             {
                 // обычный файл; Mono's shell execute can't open a URL, so on Unix it goes to xdg-open.
-                var p = Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
                     ? new ProcessStartInfo("xdg-open", "\"" + url + "\"")
                     : new ProcessStartInfo
                     {
                         FileName = url,
                         UseShellExecute = true
                     });
-
-                if (p == null)
-                {
-                    lastError = "Process.Start returned null";
-                    return false;
-                }
             }
 
             return true;

@@ -15,11 +15,16 @@ public class CoreWebView2InitializationCompletedEventArgs : EventArgs
 
 public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
 {
-    private readonly string message;
+    private readonly string messageJson;
 
-    internal CoreWebView2WebMessageReceivedEventArgs(string message) => this.message = message;
+    internal CoreWebView2WebMessageReceivedEventArgs(string messageJson) => this.messageJson = messageJson;
 
-    public string TryGetWebMessageAsString() => message;
+    /// <summary>The posted message when it is a string; any other kind throws ArgumentException.</summary>
+    public string TryGetWebMessageAsString()
+    {
+        using var message = System.Text.Json.JsonDocument.Parse(messageJson);
+        return message.RootElement.ValueKind == System.Text.Json.JsonValueKind.String ? message.RootElement.GetString()! : throw new ArgumentException("The posted message is not a string.");
+    }
 }
 
 public class CoreWebView2
@@ -28,10 +33,10 @@ public class CoreWebView2
 
     internal CoreWebView2(DevTools devTools) => DevTools = devTools;
 
-    /// <summary>Raised on the UI thread for each window.chrome.webview.postMessage(text) of the page.</summary>
+    /// <summary>Raised on the UI thread for each window.chrome.webview.postMessage of the page.</summary>
     public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
 
-    internal void OnWebMessage(string message) => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(message));
+    internal void OnWebMessage(string messageJson) => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(messageJson));
 
     public void Navigate(string uri) => _ = DevTools.Send("Page.navigate", new { url = uri });
 

@@ -58,7 +58,7 @@ public class WebView2 : Control, ISupportInitialize
             await devTools.Send("Runtime.addBinding", new { name = BindingName });
             await devTools.Send("Page.addScriptToEvaluateOnNewDocument", new
             {
-                source = "window.chrome = window.chrome || {}; window.chrome.webview = { postMessage: m => " + BindingName + "(String(m)) };"
+                source = "window.chrome = window.chrome || {}; window.chrome.webview = { postMessage: m => " + BindingName + "(JSON.stringify(m)) };"
             });
             CoreWebView2 = new CoreWebView2(devTools);
             SendViewportSize();

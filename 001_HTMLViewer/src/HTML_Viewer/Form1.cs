@@ -75,9 +75,11 @@ public class Form1 : Form
     }
     void OnWebMessage( object? sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
-        string? message = e.TryGetWebMessageAsString();
-        // Only this exact message from the page opens the external browser; all others are
-        // ignored.
+        string? message;
+        try { message = e.TryGetWebMessageAsString(); }
+        catch (ArgumentException) { return; }
+        // Only this exact message from the page opens the external browser; all others, strings
+        // or not, are ignored.
         if( message == "__postaw|kawe__")
         {
             showInWebBrowser.Show("https://buycoffee.to/example-author");

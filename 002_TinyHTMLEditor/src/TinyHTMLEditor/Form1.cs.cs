@@ -47,6 +47,7 @@ namespace TinyHTMLEditor
          
             // Attached before navigation so the page's own startup message is received.
             webView21.CoreWebView2.WebMessageReceived += OnWebMessage;
+            webViewReady = true;
 
             string path = Path.Combine(Application.StartupPath, "editor.html");
             if (File.Exists(path))
@@ -217,13 +218,14 @@ namespace TinyHTMLEditor
 
         /// <summary>
         /// Guards against re-entry: the dialog and script awaits pump messages, so another pipe
-        /// request can arrive meanwhile. A second request is dropped, not queued.
+        /// request can arrive meanwhile. A second request is dropped, not queued, and so is one that
+        /// comes before the web view is ready.
         /// </summary>
         private bool _pasteInProgress = false;
 
         private async Task HandlePasteFromClipboard()
         {
-            if (_pasteInProgress)
+            if (_pasteInProgress || !webViewReady)
                 return;
 
             _pasteInProgress = true;
