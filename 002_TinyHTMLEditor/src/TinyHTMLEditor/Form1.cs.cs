@@ -157,8 +157,10 @@ namespace TinyHTMLEditor
                 return;
             }
 
-            // domyślne zachowanie przy innych wiadomościach
-            Clipboard.SetText(msg);
+            // domyślne zachowanie przy innych wiadomościach; SetText refuses an empty text, so an
+            // empty editor leaves the clipboard as it is.
+            if (msg != "")
+                Clipboard.SetText(msg);
 
         }
 
