@@ -65,7 +65,7 @@ namespace TinyHTMLEditor
         /// Plain-string protocol: reserved tokens trigger actions, and any other message text is
         /// copied to the clipboard. Async void because it is an event handler.
         /// </summary>
-        private async void OnWebMessage(object sender, Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs e)
+        private async void OnWebMessage(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
             string msg = e.TryGetWebMessageAsString();
 
@@ -253,7 +253,7 @@ namespace TinyHTMLEditor
                 {
                     try
                     {
-                        editorDirty = System.Text.Json.JsonSerializer.Deserialize<bool>(dirtyJs);
+                        editorDirty = JsonSerializer.Deserialize<bool>(dirtyJs);
                     }
                     catch
                     {
@@ -284,7 +284,7 @@ namespace TinyHTMLEditor
 
                 // Załaduj HTML do edytora
                 await webView21.ExecuteScriptAsync(
-                    "setContent(" + System.Text.Json.JsonSerializer.Serialize(html) + ")"
+                    "setContent(" + JsonSerializer.Serialize(html) + ")"
                 );
                 
                 await webView21.ExecuteScriptAsync(
@@ -323,12 +323,12 @@ namespace TinyHTMLEditor
             bool isDirty = false;
             try
             {
-                string dirt = await webView21.ExecuteScriptAsync(
+                string dirtyJs = await webView21.ExecuteScriptAsync(
                     "tinymce.activeEditor ? tinymce.activeEditor.isDirty() : false"
                 );
 
-                if (!string.IsNullOrEmpty(dirt) && dirt != "null")
-                    isDirty = System.Text.Json.JsonSerializer.Deserialize<bool>(dirt);
+                if (!string.IsNullOrEmpty(dirtyJs) && dirtyJs != "null")
+                    isDirty = JsonSerializer.Deserialize<bool>(dirtyJs);
             }
             catch
             {
