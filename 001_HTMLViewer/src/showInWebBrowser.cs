@@ -6,7 +6,7 @@ public class showInWebBrowser
     private static string? _defaultBrowserPath = "";
 
     public static string? lastError { get; private set; } = "";
-    private static string? GetDefaultBrowserPath
+    private static string? DefaultBrowserPath
     {
         get
         {
@@ -23,9 +23,9 @@ public class showInWebBrowser
     {
         try
         {
-            using (RegistryKey? userChoiceKey = Registry.ClassesRoot.OpenSubKey(@"HTTP\shell\open\command"))
+            using (RegistryKey? key = Registry.ClassesRoot.OpenSubKey(@"HTTP\shell\open\command"))
             {
-                var defaultBrowser = userChoiceKey?.GetValue(null)?.ToString();
+                var defaultBrowser = key?.GetValue(null)?.ToString();
                 if (string.IsNullOrEmpty(defaultBrowser))
                     return null;
                 // A quoted command yields the text between the first two quotes, e.g. "C:\b\x.exe"
@@ -66,7 +66,7 @@ public class showInWebBrowser
                
                 // file: URLs go to the browser executable itself; with no registered browser the
                 // URL is shell-executed as is.
-                string? browserPath = GetDefaultBrowserPath;
+                string? browserPath = DefaultBrowserPath;
 
                 // Uruchamiamy przeglądarkę z argumentem w cudzysłowie
                 if (!string.IsNullOrEmpty(browserPath))

@@ -16,7 +16,7 @@ public class showInWebBrowser
     /// <summary>
     /// Cached lazily; an empty result is not cached, so a failed lookup is retried on each call.
     /// </summary>
-    private static string GetDefaultBrowserPath
+    private static string DefaultBrowserPath
     {
         get
         {
@@ -83,7 +83,7 @@ public class showInWebBrowser
             // file:// — браузер по умолчанию напрямую
             if (url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
             {
-                string defaultBrowser = GetDefaultBrowserPath;
+                string defaultBrowser = DefaultBrowserPath;
 
                 if (!string.IsNullOrEmpty(defaultBrowser))
                 {
