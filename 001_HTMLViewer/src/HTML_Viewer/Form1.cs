@@ -336,22 +336,20 @@ public class Form1 : Form
         if (!webViewReady || string.IsNullOrWhiteSpace(htmlFilePath) || !File.Exists(htmlFilePath))
             return;
 
-        var newUri = new Uri(htmlFilePath);
-        string newUrl = newUri.AbsoluteUri; // np. file:///C:/path/to/index.htm - normalizuje ścieżkę do standardowej, poprawnej postaci URI (zamiana \ → /, formatowanie spacji itd.)
+        string newUrl = new Uri(htmlFilePath).AbsoluteUri; // np. file:///C:/path/to/index.htm - normalizuje ścieżkę do standardowej, poprawnej postaci URI (zamiana \ → /, formatowanie spacji itd.)
 
         if (forceReload)
         {
             forceReload = false;
             // The ?t= value changes on every forced load, so each one is a new URL and the scroll
             // position starts from the top.
-            webView21.CoreWebView2.Navigate(newUrl+"?t="+DateTime.Now.Ticks.ToString());
+            webView21.CoreWebView2.Navigate(newUrl+"?t="+DateTime.Now.Ticks);
             return;
         }
         Uri? currentUri = null;
         try
         {
-            if (webView21.Source != null)
-                currentUri = new Uri(webView21.Source.AbsoluteUri);
+            currentUri = webView21.Source;
         }
         catch
         {
@@ -377,11 +375,8 @@ public class Form1 : Form
         // zastosowanie uri.GetLeftPart(UriPartial.Path)) zapewnia właściwe porównanie nawet jeżeli jest referencja do sekcji w pliku np jako #nazwa_sekcji
 
 
-        string targetPathBase = newUri.AbsoluteUri;
-
-
         // The view now shows another file, so it is not reloaded.
-        if (!string.Equals(currentPathBase, targetPathBase, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(currentPathBase, newUrl, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
