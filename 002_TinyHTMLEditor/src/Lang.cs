@@ -9,8 +9,7 @@ static class Lang
     /// </summary>
     public static void Load()
     {
-        string code = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-        IsPL = (code == "pl");
+        IsPL = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "pl";
     }
 
     /// <summary>
